@@ -1,0 +1,13 @@
+namespace JazzRadio.Core.Playback;
+
+/// <summary>Everything the UI needs to render.</summary>
+public sealed record PlayerStatus(
+  PlayerState State,
+  StreamInfo? Stream,
+  DateTimeOffset? PlayingSince,
+  string? LastError) {
+  public static PlayerStatus Stopped { get; } = new(PlayerState.Stopped, null, null, null);
+
+  /// <summary>Any state other than off and a surfaced, unrecovered error.</summary>
+  public bool IsActive => State != PlayerState.Stopped && State != PlayerState.Error;
+}
