@@ -217,7 +217,7 @@ public sealed class RadioPlayer : IDisposable
                 // The first pass reports Resolving. Every pass after a failure or an ended stream
                 // reports Reconnecting.
                 var preparing = attempt == 0 ? PlayerState.Resolving : PlayerState.Reconnecting;
-                this.Publish(cts, new PlayerStatus(preparing, lastInfo, ErrorMessage: lastError));
+                this.Publish(cts, new PlayerStatus(preparing, lastInfo, LastError: lastError));
 
                 StreamInfo info;
                 try
@@ -250,7 +250,7 @@ public sealed class RadioPlayer : IDisposable
                     this.log("Cannot play: " + ex.Message);
                     // A missing tool will not fix itself on retry, so the session ends in Error
                     // and Start may be called again.
-                    this.Fail(cts, new PlayerStatus(PlayerState.Error, lastInfo, ErrorMessage: ex.Message));
+                    this.Fail(cts, new PlayerStatus(PlayerState.Error, lastInfo, LastError: ex.Message));
                     return;
                 }
                 catch (Exception ex)
@@ -266,7 +266,7 @@ public sealed class RadioPlayer : IDisposable
 
                 attempt++;
                 var delay = Backoff.Delay(attempt, this.options.RetryBaseDelay, this.options.RetryMaxDelay);
-                this.Publish(cts, new PlayerStatus(PlayerState.Reconnecting, lastInfo, ErrorMessage: lastError));
+                this.Publish(cts, new PlayerStatus(PlayerState.Reconnecting, lastInfo, LastError: lastError));
                 // Cancelling during the delay throws, and the outer catch ends the loop.
                 await Task.Delay(delay, ct).ConfigureAwait(false);
             }
