@@ -95,12 +95,12 @@ internal sealed class RadioPanel
                 status.State == PlayerState.Playing ? Amber : AmberDim);
         }
 
-        var hasLink = status.State is PlayerState.Opening
-            or PlayerState.Connecting or PlayerState.Reconnecting;
+        var hasLink = status.State is PlayerState.Resolving
+            or PlayerState.Buffering or PlayerState.Reconnecting;
         var stateColor = status.State switch
         {
             PlayerState.Playing => LiveRed,
-            PlayerState.Failed => Hot,
+            PlayerState.Error => Hot,
             _ when hasLink => Amber,
             _ => Muted,
         };
