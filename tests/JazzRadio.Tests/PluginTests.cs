@@ -117,7 +117,7 @@ public sealed class PluginTests
         Assert.Empty(game.Frame());
 
         // Held across several frames, the key fires once.
-        Press(0x76, game.Frame, game.Frame, game.Frame);
+        Press(0x76, game.Frame, game.Frame);
         Assert.True(game.Player.IsRunning);
         Assert.Contains("JAZZ RADIO", game.Frame());
 
