@@ -70,8 +70,8 @@ namespace BepInEx.Unity.IL2CPP
         public virtual bool Unload() => false;
 
         /// <summary>
-        /// Registers the type with the engine and adds it to the loader's object; the engine creates
-        /// an injected component through its pointer constructor.
+        /// Adds a component to the loader's object: the engine creates an injected component through
+        /// its pointer constructor, and the new behaviour joins the frame loop.
         /// </summary>
         public T AddComponent<T>() where T : MonoBehaviour => (T)Activator.CreateInstance(typeof(T), IntPtr.Zero)!;
     }
