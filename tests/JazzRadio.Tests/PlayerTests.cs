@@ -13,7 +13,7 @@ public sealed class PlayerTests
     };
 
     [Fact]
-    public void PlaysAServedStreamAtTheSetVolumeAndStops()
+    public async Task PlaysAServedStreamAtTheSetVolumeAndStops()
     {
         using var server = new RadioServer();
         var capture = Path.GetTempFileName();
@@ -40,7 +40,7 @@ public sealed class PlayerTests
             var worker = player.CurrentWorker!;
             player.Stop();
             Assert.Same(PlayerStatus.Stopped, player.Status);
-            Assert.True(worker.Wait(TimeSpan.FromSeconds(5)));
+            await worker.WaitAsync(TimeSpan.FromSeconds(5));
         }
         finally
         {
@@ -95,7 +95,7 @@ public sealed class PlayerTests
     }
 
     [Fact]
-    public void StopCancelsABlockedReadAtOnce()
+    public async Task StopCancelsABlockedReadAtOnce()
     {
         var source = new BlockingSource();
         using var player = Player(new FakeResolver(() => Info), new FakeSources(() => source));
@@ -106,7 +106,7 @@ public sealed class PlayerTests
         player.Stop();
 
         Assert.Same(PlayerStatus.Stopped, player.Status);
-        Assert.True(worker.Wait(TimeSpan.FromSeconds(2)));
+        await worker.WaitAsync(TimeSpan.FromSeconds(2));
         Assert.True(source.Disposed.IsSet);
     }
 
