@@ -68,17 +68,17 @@ internal sealed class RadioPanel
     private void DrawChrome(PanelRect panel)
     {
         // Coordinates are in unscaled panel units of 340 by 104; Inner applies scale and position.
-        Fill(Inner(panel, 0f, 0f, 340f, 104f), Backdrop);
-        Outline(panel, 0f, 0f, 340f, 104f, FrameDim);
+        Fill(Inner(panel, 0f, 0f, PanelLayout.BaseWidth, PanelLayout.BaseHeight), Backdrop);
+        Outline(panel, 0f, 0f, PanelLayout.BaseWidth, PanelLayout.BaseHeight, FrameDim);
         // Eight 12 px strokes draw L-shaped brackets at the four corners.
         Fill(Inner(panel, 0f, 0f, 12f, Px), Frame);
         Fill(Inner(panel, 0f, 0f, Px, 12f), Frame);
         Fill(Inner(panel, 328f, 0f, 12f, Px), Frame);
-        Fill(Inner(panel, 340f - Px, 0f, Px, 12f), Frame);
-        Fill(Inner(panel, 0f, 104f - Px, 12f, Px), Frame);
+        Fill(Inner(panel, PanelLayout.BaseWidth - Px, 0f, Px, 12f), Frame);
+        Fill(Inner(panel, 0f, PanelLayout.BaseHeight - Px, 12f, Px), Frame);
         Fill(Inner(panel, 0f, 92f, Px, 12f), Frame);
-        Fill(Inner(panel, 328f, 104f - Px, 12f, Px), Frame);
-        Fill(Inner(panel, 340f - Px, 92f, Px, 12f), Frame);
+        Fill(Inner(panel, 328f, PanelLayout.BaseHeight - Px, 12f, Px), Frame);
+        Fill(Inner(panel, PanelLayout.BaseWidth - Px, 92f, Px, 12f), Frame);
         Fill(Inner(panel, 12f, 27f, TitleWidth, Px), FrameDim);
     }
 
