@@ -42,12 +42,12 @@ public sealed class Plugin : BasePlugin
                 $"Put yt-dlp.exe, ffmpeg.exe and deno.exe into {installDir} or add them to PATH (see the mod's README).");
         }
 
-        // ytDlp and ffmpeg may be null here despite the null-forgiving operators when a tool was
-        // not found.
+        // ytDlp and ffmpeg may be null here when a tool was not found; the player then ends in
+        // Error naming it.
         var player = new RadioPlayer(
             settings.StreamUrl,
-            new YtDlpResolver(ytDlp!, TimeSpan.FromSeconds(60)),
-            new FfmpegPcmSourceFactory(ffmpeg!, message => Log.LogWarning(message)),
+            new YtDlpResolver(ytDlp, TimeSpan.FromSeconds(60)),
+            new FfmpegPcmSourceFactory(ffmpeg, message => Log.LogWarning(message)),
             new NAudioSinkFactory(),
             RadioPlayerOptions.Default,
             PcmFormat.Default,
