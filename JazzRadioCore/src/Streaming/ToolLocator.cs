@@ -9,7 +9,7 @@ public static class ToolLocator {
     string? configuredPath,
     string toolName,
     IEnumerable<string> searchDirs,
-    string pathEnv,
+    string? pathEnv,
     bool isWindows) {
     // A configured path is used alone: if that file is missing the result is null, with no
     // fallback to searching.
