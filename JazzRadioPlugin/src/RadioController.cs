@@ -52,11 +52,11 @@ internal sealed class RadioController : IDisposable
         panelVisible = settings.ShowPanel;
     }
 
-    private bool disposed => Volatile.Read(ref disposedFlag) != 0;
+    private bool IsDisposed => Volatile.Read(ref disposedFlag) != 0;
 
     public void Tick()
     {
-        if (disposed)
+        if (IsDisposed)
         {
             return;
         }
@@ -81,7 +81,7 @@ internal sealed class RadioController : IDisposable
     public void Draw()
     {
         // Drawn when the panel is pinned visible or a peek is still running.
-        if (disposed || (!panelVisible && !(clock.Elapsed < peekUntil)))
+        if (IsDisposed || (!panelVisible && !(clock.Elapsed < peekUntil)))
         {
             return;
         }
